@@ -1,0 +1,11 @@
+using System.Net.Sockets;
+
+namespace TALDEZA.LanteTro
+{
+    internal class CallbackInfo
+    {
+        public UdpClient Client;
+
+        public bool Retrigger { get; set; }
+    }
+}

@@ -166,7 +166,7 @@ namespace TALDEZA.LanteTro
         /// Returns a Token in every case. A failed sign-in sets Error to a message for the user
         /// instead of throwing. The .Result call blocks on the post inside an async method.
         /// </summary>
-        private static async Task<Token> ReflectSignIn(string baseAddress, string username, string password)
+        internal static async Task<Token> ReflectSignIn(string baseAddress, string username, string password)
         {
             Token token = null;
             try

@@ -20,7 +20,8 @@ namespace TALDEZA.LanteTro
 			Error,
 			OK,
 			Offline,
-			Warning
+			Warning,
+			Incompatible
 		}
 		public enum ServerAvailabilityLevel
 		{

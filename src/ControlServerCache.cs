@@ -81,7 +81,7 @@ namespace TALDEZA.LanteTro
 		private async void GetStatus(ControlServer server)
 		{
 			server.State = ControlServer.ServerState.Contacting;
-			CommunicationMethod cm = await TALDEZA.LanviNix.Control.Util.BestCommunicationMethodAsync(server.Ips, ping: true);
+			CommunicationMethod cm = await Util.BestCommunicationMethodAsync(server.Ips, true);
 			server.State = (cm.IsValid ? ControlServer.ServerState.OK : ControlServer.ServerState.Error);
 		}
 
@@ -370,7 +370,7 @@ namespace TALDEZA.LanteTro
 		{
 			try
 			{
-				if (e.Change == ServiceChangeType.Add)
+				if (e.Change == ServiceChangeEventArgs.Changes.Added)
 				{
 					AddService(e.Service);
 				}

@@ -94,6 +94,7 @@ namespace TALDEZA.LanteTro
         Qdp,
         WSD,
         Reflect,
+        QdpShadow,
     }
 
     /// <summary>

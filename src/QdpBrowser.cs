@@ -8,7 +8,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using TALDEZA.Common;
-using TALDEZA.Common.Security;
 
 #endregion
 

@@ -1,5 +1,3 @@
-using ActiproSoftware.Windows.Extensions;
-using QdpBrowser;
 using TALDEZA.Common.Auth;
 using TALDEZA.LanteTro.APIModel;
 using System;
@@ -10,6 +8,7 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Web.Script.Serialization;
+using static TALDEZA.LanteTro.QdpBrowser;
 
 namespace TALDEZA.LanteTro
 {
@@ -19,7 +18,7 @@ namespace TALDEZA.LanteTro
         private readonly DispatchControlCache _controlCache;
         private readonly object _Lock = new object();
         private object _loggerLock = new object();
-        private ILogger _logger = DiscoveryLogger.Singleton;
+        private ILogger _logger = new NullLogger();
         private bool _isRunning;
         private Timer _proberTimer;
         private double _timeBetweenProbesSeconds = 20;
@@ -120,12 +119,12 @@ namespace TALDEZA.LanteTro
                     // LoadInitialEnterpriseData already skips cores with no name, so such entries
                     // should not come from this browser.
                     if (!String.IsNullOrEmpty(serviceInfo.Name))
-                        ServiceRemoved?.Invoke(this, new ServiceRemovedEventArgs(serviceInfo.Name, DeviceType.Core, serviceInfo.ReflectId, QdpBrowser.AdvertisementType.Reflect));
+                        ServiceRemoved?.Invoke(this, new ServiceRemovedEventArgs(serviceInfo.Name, DeviceType.Core, serviceInfo.ReflectId, AdvertisementType.Reflect));
                 }
 
                 foreach (var serviceInfo in added)
                 {
-                    ServiceAdded?.Invoke(this, new ServiceAddedEventArgs(serviceInfo.Name, DeviceType.Core, serviceInfo.ReflectId, QdpBrowser.AdvertisementType.Reflect) { Keys = serviceInfo.TextRecord });
+                    ServiceAdded?.Invoke(this, new ServiceAddedEventArgs(serviceInfo.Name, DeviceType.Core, serviceInfo.ReflectId, AdvertisementType.Reflect) { Keys = serviceInfo.TextRecord });
                 }
             }
         }
@@ -231,7 +230,7 @@ namespace TALDEZA.LanteTro
                 foreach (var serviceInfo in oldList)
                 {
                     if (!String.IsNullOrEmpty(serviceInfo.Name))
-                        ServiceRemoved?.Invoke(this, new ServiceRemovedEventArgs(serviceInfo.Name, DeviceType.Core, serviceInfo.ReflectId, QdpBrowser.AdvertisementType.Reflect));
+                        ServiceRemoved?.Invoke(this, new ServiceRemovedEventArgs(serviceInfo.Name, DeviceType.Core, serviceInfo.ReflectId, AdvertisementType.Reflect));
                 }
 
                 // This removes only enterprise cores. Cores found by other means stay in the

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System;
 using System.Timers;
 using TALDEZA.LanteTro.APIModel;
-using ControlServer = TALDEZA.LanviNix.Core.ControlServer;
 
 namespace TALDEZA.LanteTro
 {

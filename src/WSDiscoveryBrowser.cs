@@ -224,7 +224,7 @@ namespace TALDEZA.LanteTro
                             dC.InnerChannel.Close(TimeSpan.FromMilliseconds(200));
                             dC.InnerChannel.Dispose();
                             dC.FindCompleted -= _wsDiscovery_FindCompleted;
-                            dC.FindProgressChanged -= _wsDiscovery_FindProgressChanged;
+                            dC.FindProgressChanged -= _real_FindProgressChanged;
                         }
                         else if (client.Key is FakeDiscoveryClient)
                         {

@@ -6,6 +6,7 @@ using TALDEZA.Common.Enums;
 using TALDEZA.LanteTro;
 using TALDEZA.LanteTro.APIModel;
 using Xunit;
+using static TALDEZA.LanteTro.Tests.TestSupport;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -16,14 +17,6 @@ namespace TALDEZA.LanteTro.Tests
     /// </summary>
     public class RuleTests
     {
-        private static Dictionary<string, string> Keys(params string[] pairs)
-        {
-            var keys = new Dictionary<string, string>();
-            for (var i = 0; i < pairs.Length; i += 2)
-                keys[pairs[i]] = pairs[i + 1];
-            return keys;
-        }
-
         [Fact]
         public void CompareDictionariesIgnoresHardLinkMarkAndLldpValues()
         {

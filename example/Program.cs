@@ -32,9 +32,10 @@ namespace Example
                 }
             }
 
+            // The saved hard links are loaded before discovery starts, as HardLinkList does.
+            HardLinkManager.Load();
             if (hardLink != null)
             {
-                HardLinkManager.Load();
                 HardLinkManager.Links.Add(new HardLink { IpAddress = hardLink, IsEnabled = true });
                 HardLinkManager.Save();
             }

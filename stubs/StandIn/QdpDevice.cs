@@ -65,10 +65,11 @@ namespace TALDEZA.LanteTro.StandIn
             {
                 Listen(new IPEndPoint(IPAddress.Any, port)).JoinMulticastGroup(_Group, Address);
             }
-            // Unicast queries to 2467 (hard links) reach only a socket bound to this address.
-            Listen(new IPEndPoint(Address, 2467));
             if (Type == "core")
             {
+                // Hard links query cores by unicast to 2467, which reaches only a socket bound to
+                // this address; one bound by a peripheral on the same address would take them.
+                Listen(new IPEndPoint(Address, 2467));
                 _Timer = new Timer(_ => Send(new IPEndPoint(_Group, 2467)), null, 0, 1000);
             }
         }

@@ -25,12 +25,10 @@ namespace TALDEZA.LanteTro.Tests
         [Fact]
         public void Job5_HardLinkedCoreComesOnlyThroughTheLinkAndTheListPersists()
         {
-            var services = new BlockingCollection<ServiceChangeEventArgs>();
-            ServiceBrowser.ServiceChangedHandler onService = (s, e) => { if (e.Service.Name == "LinkCore5") services.Add(e); };
+            var services = Watch("LinkCore5", out var onService);
             var cache = new ControlServerCache(new ConsoleLogger());
             var servers = new BlockingCollection<ControlServerCacheChangedEvent>();
             cache.Changed += (s, e) => { if (e.Server.Id == "link5|") servers.Add(e); };
-            ServiceBrowser.Singleton.ServiceChanged += onService;
             cache.Start();
             HardLinkManager.Links.Add(new HardLink { IpAddress = "10.77.0.2", IsEnabled = true });
             try
@@ -142,7 +140,8 @@ namespace TALDEZA.LanteTro.Tests
             EventHandler<QdpBrowser.ServiceRemovedEventArgs> onRemoved = (s, e) => removed.Add(e);
             ServiceBrowser.Singleton.ServiceChanged += onService;
             WSDiscoveryBrowser.Singleton.ServiceRemoved += onRemoved;
-            var timeout = Field(WSDiscoveryBrowser.Singleton, "_Timeout");
+            var timeoutField = typeof(WSDiscoveryBrowser).GetField("_Timeout", BindingFlags.NonPublic | BindingFlags.Instance);
+            var timeout = timeoutField.GetValue(WSDiscoveryBrowser.Singleton);
             try
             {
                 Round(Camera("TALDEZAVideoDevice", "taldeza://taldeza.com/name/Cam6", "taldeza://taldeza.com/hardware/NC-12x80"),
@@ -157,13 +156,13 @@ namespace TALDEZA.LanteTro.Tests
                 Assert.NotNull(Next(removed, e => e.Name == "Cam6", 5));
                 Assert.Equal("NC-20x60", Next(events, e => e.Change == Changes.Added, 5).Service.TextRecord["part_number"]);
 
-                typeof(WSDiscoveryBrowser).GetField("_Timeout", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(WSDiscoveryBrowser.Singleton, TimeSpan.FromSeconds(1));
+                timeoutField.SetValue(WSDiscoveryBrowser.Singleton, TimeSpan.FromSeconds(1));
                 Assert.NotNull(Next(removed, e => e.Name == "Cam6", 15));
             }
             finally
             {
                 ServiceBrowser.Singleton.StopWSDiscovery();
-                typeof(WSDiscoveryBrowser).GetField("_Timeout", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(WSDiscoveryBrowser.Singleton, timeout);
+                timeoutField.SetValue(WSDiscoveryBrowser.Singleton, timeout);
                 ServiceBrowser.Singleton.ServiceChanged -= onService;
                 WSDiscoveryBrowser.Singleton.ServiceRemoved -= onRemoved;
             }

@@ -21,14 +21,6 @@ namespace TALDEZA.LanteTro.Tests
     {
         private static readonly IPAddress Group = IPAddress.Parse("224.0.23.175");
 
-        private static BlockingCollection<ServiceChangeEventArgs> Watch(string name, out ServiceBrowser.ServiceChangedHandler handler)
-        {
-            var events = new BlockingCollection<ServiceChangeEventArgs>();
-            handler = (s, e) => { if (e.Service.Name == name) events.Add(e); };
-            ServiceBrowser.Singleton.ServiceChanged += handler;
-            return events;
-        }
-
         [Fact]
         public void Job1_CoreIsAddedAnnouncedAgainWhenChangedAndRemovedWhenSilent()
         {

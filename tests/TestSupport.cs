@@ -21,6 +21,17 @@ namespace TALDEZA.LanteTro.Tests
             return null;
         }
 
+        /// <summary>
+        /// The shared browser's changes of the service with this name; the caller unhooks handler.
+        /// </summary>
+        public static BlockingCollection<ServiceChangeEventArgs> Watch(string name, out ServiceBrowser.ServiceChangedHandler handler)
+        {
+            var events = new BlockingCollection<ServiceChangeEventArgs>();
+            handler = (s, e) => { if (e.Service.Name == name) events.Add(e); };
+            ServiceBrowser.Singleton.ServiceChanged += handler;
+            return events;
+        }
+
         public static Dictionary<string, string> Keys(params string[] pairs)
         {
             var keys = new Dictionary<string, string>();

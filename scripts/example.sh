@@ -12,8 +12,8 @@ export XDG_CONFIG_HOME="${XDG_CONFIG_HOME:-$(mktemp -d)}"
 run="ip netns exec lantetro mono"
 standin=stubs/StandIn/bin/Debug/net48/StandIn.exe
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
-$run $standin device --name Core1 --part-number CORE-110F --design-code 7f3a9c --design-name Demo --system-name "Demo System" &
-$run $standin device --name Frame1 --type ioframe --part-number IO-8 --http-port 0 &
+$run $standin device --name Core1 --part-number CORE-1 --design-code 7f3a9c --design-name Demo --system-name "Demo System" &
+$run $standin device --name Frame1 --type ioframe --part-number IOF-1 --http-port 0 &
 $run $standin cloud --cores-file example/cores.json --user demo@example.com --password demo &
 sleep 1
 $run example/bin/Debug/net48/Example.exe "$@"

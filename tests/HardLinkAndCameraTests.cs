@@ -144,17 +144,17 @@ namespace TALDEZA.LanteTro.Tests
             var timeout = timeoutField.GetValue(WSDiscoveryBrowser.Singleton);
             try
             {
-                Round(Camera("TALDEZAVideoDevice", "taldeza://taldeza.com/name/Cam6", "taldeza://taldeza.com/hardware/NC-12x80"),
+                Round(Camera("TALDEZAVideoDevice", "taldeza://taldeza.com/name/Cam6", "taldeza://taldeza.com/hardware/CAM-1"),
                     Camera("OtherDevice", "taldeza://taldeza.com/name/NoContract"),
                     Camera("TALDEZAVideoDevice", "onvif://www.onvif.org/name/NoScope"));
                 var camera = Next(events, e => e.Change == Changes.Added, 5).Service;
-                Assert.Equal(new[] { "Cam6", "10.77.0.50", "http://10.77.0.50", "NC-12x80" },
+                Assert.Equal(new[] { "Cam6", "10.77.0.50", "http://10.77.0.50", "CAM-1" },
                     new[] { camera.Name, camera.Ips.Single(), camera.TextRecord["web_cfg_url"], camera.TextRecord["part_number"] });
                 Assert.Empty(events);
 
-                Round(Camera("TALDEZAVideoDevice", "taldeza://taldeza.com/name/Cam6", "taldeza://taldeza.com/hardware/NC-20x60"));
+                Round(Camera("TALDEZAVideoDevice", "taldeza://taldeza.com/name/Cam6", "taldeza://taldeza.com/hardware/CAM-2"));
                 Assert.NotNull(Next(removed, e => e.Name == "Cam6", 5));
-                Assert.Equal("NC-20x60", Next(events, e => e.Change == Changes.Added, 5).Service.TextRecord["part_number"]);
+                Assert.Equal("CAM-2", Next(events, e => e.Change == Changes.Added, 5).Service.TextRecord["part_number"]);
 
                 timeoutField.SetValue(WSDiscoveryBrowser.Singleton, TimeSpan.FromSeconds(1));
                 Assert.NotNull(Next(removed, e => e.Name == "Cam6", 15));

@@ -27,13 +27,13 @@ namespace TALDEZA.LanteTro.Tests
             var events = Watch("LanCore1", out var handler);
             try
             {
-                using (var core = new QdpDevice { Name = "LanCore1", PartNumber = "CORE-110F", DesignCode = "lan1", DesignName = "First" })
+                using (var core = new QdpDevice { Name = "LanCore1", PartNumber = "CORE-1", DesignCode = "lan1", DesignName = "First" })
                 {
                     core.Start();
                     var added = Next(events, e => e.Change == Changes.Added, 10);
                     Assert.Equal(DeviceType.Core, added.Service.DeviceType);
                     Assert.Equal(new[] { "10.77.0.2" }, added.Service.Ips);
-                    Assert.Equal("CORE-110F", added.Service.TextRecord["part_number"]);
+                    Assert.Equal("CORE-1", added.Service.TextRecord["part_number"]);
 
                     core.DesignName = "Second";
                     Assert.NotNull(Next(events, e => e.Change == Changes.Added && e.Service.DesignName == "Second", 10));

@@ -580,9 +580,8 @@ namespace TALDEZA.LanteTro
         }
 
         /// <summary>
-        /// Accept application/gzip is added to the shared client and removed only on success. If
-        /// GetByteArrayAsync throws, the entry stays on the client and accumulates with each failed
-        /// call.
+        /// Accept application/gzip is added to the shared client for this download and removed
+        /// again whether it succeeds or fails.
         /// </summary>
         public async Task<byte[]> GetSettingsRawBytesAsync(string compileId)
         {
@@ -612,7 +611,6 @@ namespace TALDEZA.LanteTro
                     Path = $"{urlPath}/designs/{compileId}/settings"
                 };
                 byte[] result = await _httpClient.GetByteArrayAsync(uri.Uri);
-                _httpClient.DefaultRequestHeaders.Accept.Remove(acceptGzip);
                 return result;
             }
             catch (HttpRequestException ex)
@@ -628,6 +626,10 @@ namespace TALDEZA.LanteTro
                 {
                     throw;
                 }
+            }
+            finally
+            {
+                _httpClient.DefaultRequestHeaders.Accept.Remove(new MediaTypeWithQualityHeaderValue("application/gzip"));
             }
         }
 

@@ -65,7 +65,7 @@ namespace TALDEZA.LanteTro
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return StringComparer.InvariantCultureIgnoreCase.GetHashCode(PackageName ?? "") ^ StringComparer.InvariantCultureIgnoreCase.GetHashCode(Hash ?? "");
 		}
 
 		public override string ToString()

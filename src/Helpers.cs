@@ -118,6 +118,7 @@ namespace TALDEZA.LanteTro
 					{
 						stream.Flush();
 						stream.Dispose();
+						throw;
 					}
 				}
 			);
@@ -125,9 +126,9 @@ namespace TALDEZA.LanteTro
 
 		protected override bool TryComputeLength(out long length)
 		{
-			// Always claims a known length. A missing Content-Length is reported as 0.
+			// A missing Content-Length is reported as 0 and as not known.
 			length = content.Headers.ContentLength.GetValueOrDefault();
-			return true;
+			return content.Headers.ContentLength.HasValue;
 		}
 
 		protected override void Dispose(bool disposing)

@@ -95,11 +95,14 @@ namespace TALDEZA.LanteTro
 
         public async Task LoadRemoteCoresAsync()
         {
-            // On any failure the fetch returns an empty list. Every known Reflect processor then
-            // looks vanished, and a removal is raised for each of them.
+            // A fetch that throws returns null and changes nothing. A fetch that Stop overtook
+            // announces nothing either, since Stop has already removed every processor.
+            var wasRunning = _isRunning;
             var cvrs = await LoadInitialEnterpriseData();
             lock (_Lock)
             {
+                if (cvrs == null || (wasRunning && !_isRunning))
+                    return;
                 // Snapshot the Reflect entries into a list first so the removed and added queries
                 // compare against one fixed set while events fire, even if the browser's list
                 // changes during the loop.
@@ -215,9 +218,10 @@ namespace TALDEZA.LanteTro
             }
             catch (Exception ex)
             {
-                // Only the message is logged. The exception is swallowed, which makes this the
-                // empty-list path.
+                // Only the message is logged. The exception is swallowed, and null tells the
+                // caller that nothing was fetched.
                 Logger.Error(ex.Message);
+                newServers = null;
             }
 
             return newServers;

@@ -85,6 +85,7 @@ namespace TALDEZA.LanteTro.Tests
                 Assert.Equal(2, (await Poll(Core("711", "Keep", "d711"), Core("712", "Vanish", "d712"))).Count);
                 Assert.Empty(await Poll(Core("711", "Keep", "d711"), Core("712", "Vanish", "d712")));
                 Assert.Equal("D-d711b", (await Poll(Core("711", "Keep", "d711b"))).Single().Keys["design_pretty"]);
+                Assert.Empty(await Poll("{"));
                 Assert.Contains("Vanish", removed);
                 Assert.DoesNotContain("Keep", removed);
 

@@ -129,6 +129,17 @@ namespace TALDEZA.LanteTro.Tests
             Assert.True(package.Equals(new FirmwarePackage { PackageName = "CORE", Hash = "ab", FileName = "b" }));
             Assert.False(package.Equals(new FirmwarePackage { PackageName = "core", Hash = "cd" }));
             Assert.False(new FirmwarePackage { Hash = "AB" }.Equals(new FirmwarePackage { Hash = "AB" }));
+            Assert.Single(new HashSet<FirmwarePackage> { package, new FirmwarePackage { PackageName = "CORE", Hash = "ab" } });
+        }
+
+        [Fact]
+        public void EnterpriseCoreReadsNestedAndFlatReplies()
+        {
+            Assert.Equal("Nested", JsonConvert.DeserializeObject<EnterpriseCore>("{\"data\":{\"id\":\"5\",\"name\":\"Nested\"}}").name);
+            var flat = JsonConvert.DeserializeObject<EnterpriseCore>("{\"id\":\"6\",\"name\":\"Flat\",\"offline\":false}");
+            Assert.Equal(new[] { "6", "Flat" }, new[] { flat.id, flat.name });
+            Assert.False(flat.offline);
+            Assert.True(new EnterpriseCore().offline);
         }
 
         [Fact]

@@ -8,31 +8,31 @@ namespace TALDEZA.LanteTro.APIModel
     public class EnterpriseCore
     {
         /// <summary>
-        /// Nested payload; the flat properties below read and write through it, so while it is null
-        /// they return null or their defaults and their setters are silently dropped.
+        /// Nested payload; the flat properties below read and write through it. While it is null
+        /// they return null or their defaults, and a flat setter creates it.
         /// </summary>
         public Data data { get; set; }
         public MetaData meta { get; set; }
 
         // Delegated properties to support flat json
-        public string accessMode { get => data?.accessMode; set { if (data != null) data.accessMode = value; } }
-        public string firmware { get => data?.firmware; set { if (data != null) data.firmware = value; } }
-        public string id { get => data?.id; set { if (data != null) data.id = value; } }
-        public string model { get => data?.model; set { if (data != null) data.model = value; } }
-        public string modelNumber { get => data?.modelNumber; set { if (data != null) data.modelNumber = value; } }
-        public string name { get => data?.name; set { if (data != null) data.name = value; } }
-        public Redundancy redundancy { get => data?.redundancy; set { if (data != null) data.redundancy = value; } }
-        public string serial { get => data?.serial; set { if (data != null) data.serial = value; } }
-        public Design design { get => data?.design; set { if (data != null) data.design = value; } }
-        public System system { get => data?.system; set { if (data != null) data.system = value; } }
-        public Status status { get => data?.status; set { if (data != null) data.status = value; } }
+        public string accessMode { get => data?.accessMode; set { (data = data ?? new Data()).accessMode = value; } }
+        public string firmware { get => data?.firmware; set { (data = data ?? new Data()).firmware = value; } }
+        public string id { get => data?.id; set { (data = data ?? new Data()).id = value; } }
+        public string model { get => data?.model; set { (data = data ?? new Data()).model = value; } }
+        public string modelNumber { get => data?.modelNumber; set { (data = data ?? new Data()).modelNumber = value; } }
+        public string name { get => data?.name; set { (data = data ?? new Data()).name = value; } }
+        public Redundancy redundancy { get => data?.redundancy; set { (data = data ?? new Data()).redundancy = value; } }
+        public string serial { get => data?.serial; set { (data = data ?? new Data()).serial = value; } }
+        public Design design { get => data?.design; set { (data = data ?? new Data()).design = value; } }
+        public System system { get => data?.system; set { (data = data ?? new Data()).system = value; } }
+        public Status status { get => data?.status; set { (data = data ?? new Data()).status = value; } }
         /// <summary>
         /// A missing data reads as offline (true), not as the bool default false.
         /// </summary>
-        public bool offline { get => data?.offline ?? true; set { if (data != null) data.offline = value; } }
-        public object uptime { get => data?.uptime; set { if (data != null) data.uptime = value; } }
-        public Site site { get => data?.site; set { if (data != null) data.site = value; } }
-        public Organization organization { get => data?.organization; set { if (data != null) data.organization = value; } }
+        public bool offline { get => data?.offline ?? true; set { (data = data ?? new Data()).offline = value; } }
+        public object uptime { get => data?.uptime; set { (data = data ?? new Data()).uptime = value; } }
+        public Site site { get => data?.site; set { (data = data ?? new Data()).site = value; } }
+        public Organization organization { get => data?.organization; set { (data = data ?? new Data()).organization = value; } }
         /// <summary>
         /// meta.access is dereferenced without a null check; MetaData creates an Access by default,
         /// but an explicit null access would throw here. A missing meta reads as purchased,

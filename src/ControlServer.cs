@@ -498,7 +498,7 @@ namespace TALDEZA.LanteTro
 			{
 				return base.GetHashCode();
 			}
-			return Id.GetHashCode();
+			return StringComparer.InvariantCultureIgnoreCase.GetHashCode(Id);
 		}
 		#endregion Equatable
 	}

@@ -10,11 +10,12 @@ namespace TALDEZA.LanteTro
     {
         private readonly List<UdpClient> _UdpClients = new List<UdpClient>();
         private readonly object _Lock = new object();
+        private bool _IsStarted;
 
         public MultiInterfaceUdp()
         {
-            NetworkChange.NetworkAddressChanged += (s, e) => Start();
-            NetworkChange.NetworkAvailabilityChanged += (s, e) => Start();
+            NetworkChange.NetworkAddressChanged += (s, e) => { if (_IsStarted) Start(); };
+            NetworkChange.NetworkAvailabilityChanged += (s, e) => { if (_IsStarted) Start(); };
         }
 
         public AsyncCallback Callback { get; set; }
@@ -28,11 +29,13 @@ namespace TALDEZA.LanteTro
             lock (_Lock)
             {
                 Stop();
+                _IsStarted = true;
                 foreach (var ip in IpHelper.CurrentIps)
                 {
+                    UdpClient udpClient = null;
                     try
                     {
-                        var udpClient = new UdpClient(new IPEndPoint(ip, 0))
+                        udpClient = new UdpClient(new IPEndPoint(ip, 0))
                         {
                             MulticastLoopback = false,
                         };
@@ -53,6 +56,7 @@ namespace TALDEZA.LanteTro
                     }
                     catch (Exception e)
                     {
+                        udpClient?.Close();
                         if (Logger != null)
                         {
                             Logger.Error("QDP : Error joining multicast {0} : {1}", ip, e.Message);
@@ -64,19 +68,19 @@ namespace TALDEZA.LanteTro
 
         public void Send(byte[] data, IPEndPoint address)
         {
-            try
+            lock (_Lock)
             {
-                lock (_Lock)
+                foreach (var udpClient in _UdpClients)
                 {
-                    foreach (var udpClient in _UdpClients)
+                    try
                     {
                         udpClient.Send(data, data.Length, address);
                     }
+                    catch (Exception)
+                    {
+                        // Suppress errors, and go on with the other interfaces
+                    }
                 }
-            }
-            catch (Exception)
-            {
-                // Suppress errors
             }
         }
 
@@ -84,6 +88,7 @@ namespace TALDEZA.LanteTro
         {
             lock (_Lock)
             {
+                _IsStarted = false;
                 foreach (var udpClient in _UdpClients)
                 {
                     try

@@ -11,12 +11,13 @@ namespace TALDEZA.LanteTro
 
         private UdpClient _Client;
         private readonly object _Lock = new object();
+        private bool _IsStarted;
 
         public MultiInterfaceUdpRx()
         {
             Port = 0;
-            NetworkChange.NetworkAddressChanged += (s, e) => Start();
-            NetworkChange.NetworkAvailabilityChanged += (s, e) => Start();
+            NetworkChange.NetworkAddressChanged += (s, e) => { if (_IsStarted) Start(); };
+            NetworkChange.NetworkAvailabilityChanged += (s, e) => { if (_IsStarted) Start(); };
         }
 
         public OnRxCallback OnRx { get; set; }
@@ -32,6 +33,7 @@ namespace TALDEZA.LanteTro
             lock (_Lock)
             {
                 Stop();
+                _IsStarted = true;
                 _Client = new UdpClient();
                 _Client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 _Client.Client.Bind(new IPEndPoint(IPAddress.Any, Port));
@@ -97,7 +99,7 @@ namespace TALDEZA.LanteTro
         {
             try
             {
-                _Client.EndSend(iar);
+                ((UdpClient)iar.AsyncState).EndSend(iar);
             }
             catch (Exception)
             {
@@ -113,6 +115,7 @@ namespace TALDEZA.LanteTro
         {
             lock (_Lock)
             {
+                _IsStarted = false;
                 try
                 {
                     if (_Client != null)

@@ -41,9 +41,10 @@ namespace TALDEZA.LanteTro
             {
                 if (_Timer.Interval != value)
                 {
+                    var enabled = _Timer.Enabled;
                     _Timer.Stop();
                     _Timer.Interval = value;
-                    _Timer.Start();
+                    if (enabled) _Timer.Start();
                 }
             }
         }

@@ -169,6 +169,7 @@ namespace TALDEZA.LanteTro
         public void Dispose()
         {
             Stop();
+            _Timer.Dispose();
         }
     }
 }

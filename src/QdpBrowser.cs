@@ -164,14 +164,15 @@ namespace TALDEZA.LanteTro
 
         private void ResetNetwork()
         {
+            var clients = new List<UdpClient>();
             try
             {
-                var clients = new List<UdpClient>();
                 // Four listeners, on ports 2467 to 2470, all join the same multicast group.
                 for (var i = 0; i < 4; i++)
                 {
                     var Port = _Port1 + i;
                     var client = new UdpClient();
+                    clients.Add(client);
                     client.Client.ReceiveBufferSize = 262144;
 
                     // ReuseAddress must be set before Bind so the ports can be shared with other
@@ -195,7 +196,6 @@ namespace TALDEZA.LanteTro
                     // Retrigger = true makes the callback re-arm the receive after each packet, so
                     // each client keeps one receive pending until its socket is closed.
                     client.BeginReceive(UpdAsyncCallback, new CallbackInfo { Client = client, Retrigger = true });
-                    clients.Add(client);
                 }
 
                 // This closes the previous clients. Their pending receives then end with
@@ -225,6 +225,9 @@ namespace TALDEZA.LanteTro
                 // The catch sets _needsNetworkChangeFired below, so the 5 s network timer retries
                 // the whole reset.
                 Logger?.Error("QDP : ResetNetwork : {0}", ex.Message);
+
+                // Clients of this pass that were not handed on are closed before the retry.
+                if (clients != _UdpClients) clients.ForEach(c => c.Close());
 
                 // need to retry
                 _needsNetworkChangeFired = true;
@@ -343,7 +346,7 @@ namespace TALDEZA.LanteTro
 
             // Shutting down and closing each socket makes its pending EndReceive throw, which ends
             // that receive loop. Errors while closing are ignored.
-            foreach (var client in _UdpClients.ToList())
+            foreach (var client in _UdpClients?.ToList() ?? new List<UdpClient>())
             {
                 try
                 {
@@ -357,18 +360,21 @@ namespace TALDEZA.LanteTro
                 }
             }
 
-            _UdpClients.Clear();
+            _UdpClients?.Clear();
             // The list has already been cleared, so this only replaces it with null and closes
             // nothing more.
             SetUdpClients(null);
 
-            foreach (var key in _Services.Keys)
+            lock (_Lock)
             {
-                var args = new ServiceRemovedEventArgs(key);
-                ServiceRemoved?.Invoke(this, args);
-            }
+                foreach (var key in _Services.Keys)
+                {
+                    var args = new ServiceRemovedEventArgs(key);
+                    ServiceRemoved?.Invoke(this, args);
+                }
 
-            _Services.Clear();
+                _Services.Clear();
+            }
 
             NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
             NetworkChange.NetworkAvailabilityChanged -= NetworkChange_NetworkAvailabilityChanged;
@@ -439,10 +445,11 @@ namespace TALDEZA.LanteTro
                             else if (isDevice | isControl) // In .NET Bitwise inclusive OR used for boolean evaluation
                             {
                                 var key = reader.Name;
-                                // This moves to the child node. Only a text child stores a value,
-                                // so empty elements and elements that hold other elements add no
-                                // key.
-                                reader.Read();
+                                // This moves to the child node, and on into an element that
+                                // starts there, which then takes the key; an empty element is not
+                                // left. Only a text child stores a value, so empty elements and
+                                // elements that hold other elements add no key.
+                                while (!reader.IsEmptyElement && reader.Read() && reader.NodeType == System.Xml.XmlNodeType.Element) key = reader.Name;
 
                                 if (isDevice && key == "name") deviceName = reader.Value;
 
@@ -493,7 +500,7 @@ namespace TALDEZA.LanteTro
                 return DeviceType.TSC8;
             if (type == "tsc7")
             {
-                if (partNumber.StartsWith("TSC-7-T"))
+                if (partNumber != null && partNumber.StartsWith("TSC-7-T"))
                     return DeviceType.TSC7t;
                 return DeviceType.TSC7w;
             }

@@ -61,10 +61,9 @@ namespace TALDEZA.LanteTro {
             // Reads hold a lock that belongs to this instance, but assigning TextRecord itself is
             // not guarded by it.
             lock (_Lock) {
-                string value = "";
-                // If the key is missing, TryGetValue sets value to null, so callers get null
-                // rather than "". A null TextRecord throws here.
-                TextRecord.TryGetValue(key, out value);
+                string value = null;
+                // A missing key, or a null TextRecord, gives null.
+                TextRecord?.TryGetValue(key, out value);
                 return value;
             }
         }
@@ -261,9 +260,8 @@ namespace TALDEZA.LanteTro {
 
             var other = obj as Service;
             // Services are equal only if they share a key, have the same State and have exactly
-            // the same text record contents. GetHashCode hashes the key as written while this
-            // comparison ignores case. So two services that differ only in the case of their ids
-            // compare equal but can hash differently.
+            // the same text record contents. The key comparison ignores case, and so does
+            // GetHashCode.
             if (other != null && UniqueKey.Equals(other.UniqueKey, StringComparison.InvariantCultureIgnoreCase)) {
                 retValue = State.Equals(other.State) && CompareDictionary(TextRecord, other.TextRecord);
             }
@@ -273,7 +271,7 @@ namespace TALDEZA.LanteTro {
 
         public override int GetHashCode() {
             // UniqueKey is never null, so the hash always comes from the key string.
-            return UniqueKey == null ? base.GetHashCode() : UniqueKey.GetHashCode();
+            return UniqueKey == null ? base.GetHashCode() : StringComparer.InvariantCultureIgnoreCase.GetHashCode(UniqueKey);
         }
 
         public static bool CompareDictionary(Dictionary<string, string> D1, Dictionary<string, string> D2) {

@@ -35,7 +35,7 @@ namespace TALDEZA.LanteTro
         /// Keys waiting out the removal grace period, mapped to the time the removal was reported.
         /// A key is here only while it is also in _ResolvedServices.
         /// </summary>
-        private Dictionary<string, DateTime> _delayRemoveServices = new Dictionary<string, DateTime>();
+        private Dictionary<string, DateTime> _delayRemoveServices = new Dictionary<string, DateTime>(StringComparer.CurrentCultureIgnoreCase);
         /// <summary>
         /// Grace period: a service reported removed is dropped only if no add for it arrives within
         /// 8 seconds.
@@ -262,9 +262,9 @@ namespace TALDEZA.LanteTro
                         var originalState = service.Value.State;
                         // GetState runs outside the lock because it awaits network probes of up to
                         // about 1s per port. The service may be removed meanwhile, so membership
-                        // is checked again under the lock.
+                        // is checked under the lock.
                         await GetState(service.Value);
-                        if (service.Value.State != originalState && _ResolvedServices.ContainsKey(service.Key))
+                        if (service.Value.State != originalState)
                         {
                             bool isAdded;
                             lock (_Lock) 
@@ -278,7 +278,8 @@ namespace TALDEZA.LanteTro
                     }
                     catch
                     {
-                        // ignored, keep trucking
+                        // ignored, keep trucking; the failed probe no longer blocks later ones
+                        service.Value.IsUpdating = false;
                     }
                 }
            }
@@ -404,8 +405,8 @@ namespace TALDEZA.LanteTro
             {
                 try
                 {
-                    // Fetched only once, while SystemName is empty. Failures are swallowed and
-                    // retried on a later poll.
+                    // Fetched only once, while SystemName is empty. Failures are swallowed, and
+                    // only a service still in Error or Incompatible is polled again.
                     var systemobj = await APISession.GetLocalSystemAsync(basest.UriBuilder("").Uri);
                     service.SystemName = systemobj.name;
                     service.LastUpdated = systemobj?.revision?.updated;
@@ -417,8 +418,7 @@ namespace TALDEZA.LanteTro
                 }
                 
             }
-            // Not in a finally block, so an exception from the probe above leaves IsUpdating true
-            // and blocks later updates.
+            // Not in a finally block; UpdateServices clears IsUpdating when the probe throws.
             service.IsUpdating = false;
         }
 

@@ -213,6 +213,12 @@ namespace TALDEZA.LanteTro.Tests
             Call(browser, "RemoveService");
             Assert.Equal("Grace1", removed.Single().Name);
             Assert.Empty(browser.CurrentServices);
+
+            var reflectAdd = new QdpBrowser.ServiceAddedEventArgs("Grace2", DeviceType.Core, "ab", AdvertisementType.Reflect) { Keys = Keys() };
+            Call(browser, "browser_ServiceAdded", null, reflectAdd);
+            Call(browser, "browser_ServiceRemoved", null, new QdpBrowser.ServiceRemovedEventArgs("grace2|AB"));
+            Call(browser, "browser_ServiceAdded", null, reflectAdd);
+            Assert.Empty(pending);
         }
 
         [Fact]

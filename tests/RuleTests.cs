@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text;
 using Newtonsoft.Json;
 using TALDEZA.Common.Enums;
 using TALDEZA.LanteTro;
@@ -28,6 +29,16 @@ namespace TALDEZA.LanteTro.Tests
             Assert.False(QdpBrowser.CompareDictionaries(a, Keys("name", "Core1")));
         }
 
+        [Fact]
+        public void PacketKeysSurviveEmptyAndNestedElements()
+        {
+            var args = new object[] { Encoding.UTF8.GetBytes("<QDP><device><name>Core1</name><lan_b_ip/><type>core</type>" +
+                "<lldp><port_lldp>3</port_lldp></lldp></device><control><design_pretty/><primary>1</primary></control></QDP>"), null, null, null };
+            typeof(QdpBrowser).GetMethod("ParsePacket", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(QdpBrowser.Singleton, args);
+            Assert.Equal(Keys("name", "Core1", "type", "core", "port_lldp", "3", "primary", "1"), args[1]);
+            Assert.Equal("core1|", args[3]);
+        }
+
         [Theory]
         [InlineData(AdvertisementType.Qdp, "10.0.0.1,10.0.0.3,10.0.0.4")]
         [InlineData(AdvertisementType.Mdns, "10.0.0.5,10.0.0.6")]
@@ -42,6 +53,7 @@ namespace TALDEZA.LanteTro.Tests
                     "IP_A", "10.0.0.5", "IP_B", "10.0.0.6", "ip", "10.0.0.7")
             };
             Assert.Equal(expected, string.Join(",", service.Ips));
+            Assert.Empty(new Service("Core1", adType, DeviceType.Core).Ips);
         }
 
         [Fact]
@@ -67,6 +79,7 @@ namespace TALDEZA.LanteTro.Tests
             Assert.Equal("X|reflect", ControlServer.CreateUniqueId("X", true));
             Assert.Equal("X|", ControlServer.CreateUniqueId("X", AdvertisementType.Qdp));
             Assert.Equal("X|reflect", ControlServer.CreateUniqueId("X", AdvertisementType.Reflect));
+            Assert.Single(new HashSet<ControlServer> { new ControlServer("x", CoreType.LAN), new ControlServer("X", CoreType.LAN) });
         }
 
         [Fact]

@@ -71,6 +71,9 @@ namespace TALDEZA.LanteTro
         {
             if (_needsNetworkChangeFired)
             {
+                // Cleared before the rebuild, so a change that arrives during it is rebuilt for on
+                // the next tick.
+                _needsNetworkChangeFired = false;
                 try
                 {
                     SetUpNetwork();
@@ -95,8 +98,6 @@ namespace TALDEZA.LanteTro
                     }
                     _Services.Clear();
                 }
-
-                _needsNetworkChangeFired = false;
             }
         }
 
@@ -243,7 +244,7 @@ namespace TALDEZA.LanteTro
             }
             catch (Exception e)
             {
-                Logger.Error(e.ToString());
+                Logger?.Error(e.ToString());
             }
 
             // A fresh empty map lets a later Start rebuild clients from nothing.

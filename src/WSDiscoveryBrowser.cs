@@ -229,7 +229,7 @@ namespace TALDEZA.LanteTro
                         else if (client.Key is FakeDiscoveryClient)
                         {
                             (client.Key as FakeDiscoveryClient).FindCompleted -= _wsDiscovery_FindCompleted;
-                            (client.Key as FakeDiscoveryClient).FindProgressChanged -= _wsDiscovery_FindProgressChanged;
+                            (client.Key as FakeDiscoveryClient).FindProgressChanged -= _fake_FindProgressChanged;
                         }
                     }
                     catch (InvalidOperationException e)
@@ -255,8 +255,9 @@ namespace TALDEZA.LanteTro
             var ids = new List<string>();
             try
             {
-                var nics = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapter");
-                foreach (var item in nics.Get())
+                using (var nics = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapter"))
+                using (var items = nics.Get())
+                foreach (var item in items)
                 {
                     var nic = item;
                     var id = nic["GUID"];
@@ -513,7 +514,9 @@ namespace TALDEZA.LanteTro
         {
             lock (_discoLocker)
             {
-                _wsDiscoveryClients[sender] = false; // set client to free.
+                // A client dropped by a rebuild is not put back into the map.
+                if (_wsDiscoveryClients.ContainsKey(sender))
+                    _wsDiscoveryClients[sender] = false; // set client to free.
             }
 
             // Cancellations, such as those caused by ClearDiscoveryClients, are also logged as

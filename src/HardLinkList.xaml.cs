@@ -32,13 +32,15 @@ namespace TALDEZA.LanteTro
             _Watcher.ItemChanged += _Watcher_ItemChanged;
             _Watcher.Collection = HardLinkManager.Links;
 
-            Unloaded += (s, e) => { _Watcher.Collection = null; };
+            Unloaded += (s, e) => { _Watcher.Collection = null; _Timer.Stop(); };
             Loaded += HardLinkList_Loaded;
         }
 
         private void HardLinkList_Loaded(object sender, RoutedEventArgs e)
         {
             _TheList.ItemsSource = HardLinkManager.Links;
+            _Watcher.Collection = HardLinkManager.Links;
+            _Timer.Start();
         }
 
         private void _Watcher_ItemChanged(object sender, object item, string property)

@@ -53,7 +53,7 @@ namespace TALDEZA.LanteTro
                     }
                 }
 
-                _Client.BeginReceive(UpdAsyncCallback, new CallbackInfo
+                _Client.BeginReceive(UdpAsyncCallback, new CallbackInfo
                 {
                     Client = _Client,
                     Retrigger = true,
@@ -61,7 +61,7 @@ namespace TALDEZA.LanteTro
             }
         }
 
-        private void UpdAsyncCallback(IAsyncResult iar)
+        private void UdpAsyncCallback(IAsyncResult iar)
         {
             var info = iar.AsyncState as CallbackInfo;
             if (info != null)
@@ -82,7 +82,7 @@ namespace TALDEZA.LanteTro
                 {
                     if (info.Retrigger)
                     {
-                        info.Client.BeginReceive(UpdAsyncCallback, info);
+                        info.Client.BeginReceive(UdpAsyncCallback, info);
                     }
                 }
                 catch (Exception e)

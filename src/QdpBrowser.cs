@@ -22,7 +22,7 @@ namespace TALDEZA.LanteTro
         private readonly HardLinkDiscover _HardLink = new HardLinkDiscover();
 
         private readonly object _LoggerLock = new object();
-        private ILogger __Logger = new NullLogger();
+        private ILogger _Logger = new NullLogger();
 
         private readonly int _Port1 = 2467;
         private List<UdpClient> _UdpClients = new List<UdpClient>();
@@ -63,7 +63,7 @@ namespace TALDEZA.LanteTro
 
             _PeripheralDiscover = new PeripheralDiscover
             {
-                Callback = UpdAsyncCallback,
+                Callback = UdpAsyncCallback,
                 Logger = Logger
             };
 
@@ -82,14 +82,14 @@ namespace TALDEZA.LanteTro
             {
                 lock (_LoggerLock)
                 {
-                    return __Logger;
+                    return _Logger;
                 }
             }
             set
             {
                 lock (_LoggerLock)
                 {
-                    __Logger = value;
+                    _Logger = value;
                 }
             }
         }
@@ -195,7 +195,7 @@ namespace TALDEZA.LanteTro
 
                     // Retrigger = true makes the callback re-arm the receive after each packet, so
                     // each client keeps one receive pending until its socket is closed.
-                    client.BeginReceive(UpdAsyncCallback, new CallbackInfo { Client = client, Retrigger = true });
+                    client.BeginReceive(UdpAsyncCallback, new CallbackInfo { Client = client, Retrigger = true });
                 }
 
                 // This closes the previous clients. Their pending receives then end with
@@ -663,7 +663,7 @@ namespace TALDEZA.LanteTro
             }
         }
 
-        private void UpdAsyncCallback(IAsyncResult iar)
+        private void UdpAsyncCallback(IAsyncResult iar)
         {
             if (iar.AsyncState is CallbackInfo data)
             {
@@ -689,7 +689,7 @@ namespace TALDEZA.LanteTro
                 try
                 {
                     if (data.Retrigger && data.Client != null)
-                        data.Client.BeginReceive(UpdAsyncCallback, data);
+                        data.Client.BeginReceive(UdpAsyncCallback, data);
                 }
                 catch (Exception ex)
                 {

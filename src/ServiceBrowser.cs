@@ -399,15 +399,15 @@ namespace TALDEZA.LanteTro
             service.IsUpdating = true;
             var state = service.State;
             // Passes probablyHasSecure as true, so in Auto mode port 443 is tried before port 80.
-            var basest = await Util.BestCommunicationMethodAsync(service.Ips, true);
-            service.State = basest != null && basest.IsValid ? ControlServer.ServerState.OK : ControlServer.ServerState.Error;
-            if (basest != null && basest.IsValid && string.IsNullOrEmpty(service.SystemName))
+            var bestMethod = await Util.BestCommunicationMethodAsync(service.Ips, true);
+            service.State = bestMethod != null && bestMethod.IsValid ? ControlServer.ServerState.OK : ControlServer.ServerState.Error;
+            if (bestMethod != null && bestMethod.IsValid && string.IsNullOrEmpty(service.SystemName))
             {
                 try
                 {
                     // Fetched only once, while SystemName is empty. Failures are swallowed, and
                     // only a service still in Error or Incompatible is polled again.
-                    var systemobj = await APISession.GetLocalSystemAsync(basest.UriBuilder("").Uri);
+                    var systemobj = await APISession.GetLocalSystemAsync(bestMethod.UriBuilder("").Uri);
                     service.SystemName = systemobj.name;
                     service.LastUpdated = systemobj?.revision?.updated;
                 }

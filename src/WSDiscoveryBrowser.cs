@@ -98,7 +98,7 @@ namespace TALDEZA.LanteTro
         }
 
         private readonly object _LoggerLock = new object();
-        private ILogger __Logger = new NullLogger();
+        private ILogger _Logger = new NullLogger();
 
         public ILogger Logger
         {
@@ -106,14 +106,14 @@ namespace TALDEZA.LanteTro
             {
                 lock (_LoggerLock)
                 {
-                    return __Logger;
+                    return _Logger;
                 }
             }
             set
             {
                 lock (_LoggerLock)
                 {
-                    __Logger = value;
+                    _Logger = value;
                 }
             }
         }
@@ -234,7 +234,7 @@ namespace TALDEZA.LanteTro
                     }
                     catch (InvalidOperationException e)
                     {
-                        __Logger.Error(e.Message);
+                        _Logger.Error(e.Message);
                     }
                     catch (Exception)
                     {

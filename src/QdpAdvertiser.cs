@@ -30,7 +30,7 @@ namespace TALDEZA.LanteTro
         private readonly MultiInterfaceUdpRx _MultiUdp = new MultiInterfaceUdpRx
         {
             MulticastAddress = _MulticastAddress,
-            Port = 2467,
+            Port = _Port,
         };
 
         private readonly MultiInterfaceUdp _MultiTx = new MultiInterfaceUdp();

@@ -170,7 +170,6 @@ namespace TALDEZA.LanteTro
                 // Four listeners, on ports 2467 to 2470, all join the same multicast group.
                 for (var i = 0; i < 4; i++)
                 {
-                    var Port = _Port1 + i;
                     var client = new UdpClient();
                     clients.Add(client);
                     client.Client.ReceiveBufferSize = 262144;
@@ -178,7 +177,7 @@ namespace TALDEZA.LanteTro
                     // ReuseAddress must be set before Bind so the ports can be shared with other
                     // listeners on this machine.
                     client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                    client.Client.Bind(new IPEndPoint(IPAddress.Any, Port));
+                    client.Client.Bind(new IPEndPoint(IPAddress.Any, _Port1 + i));
                     foreach (var ip in IpHelper.CurrentIps)
                     {
                         try
@@ -442,7 +441,7 @@ namespace TALDEZA.LanteTro
                             {
                                 isControl = true;
                             }
-                            else if (isDevice | isControl) // In .NET Bitwise inclusive OR used for boolean evaluation
+                            else if (isDevice || isControl)
                             {
                                 var key = reader.Name;
                                 // This moves to the child node, and on into an element that
@@ -581,8 +580,6 @@ namespace TALDEZA.LanteTro
         /// </summary>
         private void ParseResponse(byte[] response, string hardLinkIp)
         {
-            string uniquekey = null;
-
             Dictionary<string, string> keys;
             string name;
             string key;
@@ -630,13 +627,12 @@ namespace TALDEZA.LanteTro
                 if (!CompareDictionaries(foundDevice.Keys, keys))
                 {
                     foundDevice.Keys = keys;
-                    uniquekey = key;
                     lock (_Lock)
                     {
-                        _Services.Remove(uniquekey);
+                        _Services.Remove(key);
                         if (ServiceRemoved != null)
                         {
-                            var args = new ServiceRemovedEventArgs(uniquekey);
+                            var args = new ServiceRemovedEventArgs(key);
                             ServiceRemoved(this, args);
                         }
                     }

@@ -138,7 +138,6 @@ namespace TALDEZA.LanteTro
 
             try
             {
-                APISession _api = new APISession(Session.Singleton.Endpoint, true);
                 var cores = await APISession.GetCoresAsync(Session.Singleton.Endpoint, Session.Singleton.Token.AccessToken);
                 foreach (TALDEZA.LanteTro.APIModel.EnterpriseCore core in cores)
                 {

@@ -99,9 +99,6 @@ namespace TALDEZA.LanteTro
             }
         }
 
-        static ServiceBrowser(){
-          }
-
         /// <summary>
         /// Lazily creates and starts the shared instance. The null check is not locked, so
         /// concurrent first calls could each create one.
@@ -266,10 +263,9 @@ namespace TALDEZA.LanteTro
                         await GetState(service.Value);
                         if (service.Value.State != originalState)
                         {
-                            bool isAdded;
                             lock (_Lock) 
                             {
-                                if ((isAdded = _ResolvedServices.ContainsKey(service.Key)))
+                                if (_ResolvedServices.ContainsKey(service.Key))
                                 {
                                     ServiceChanged?.Invoke(this, new ServiceChangeEventArgs(service.Value, ServiceChangeEventArgs.Changes.Added));
                                 }

@@ -257,12 +257,10 @@ namespace TALDEZA.LanteTro
             {
                 using (var nics = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapter"))
                 using (var items = nics.Get())
-                foreach (var item in items)
+                foreach (var nic in items)
                 {
-                    var nic = item;
                     var id = nic["GUID"];
                     var connected = nic["NetConnectionStatus"];
-                    var enabled = nic["NetEnabled"];
 
                     if (id != null)
                     {

@@ -46,7 +46,7 @@ namespace TALDEZA.LanteTro
         /// </summary>
         public void Dispose()
         {
-            // Call the virtual voidpart of the
+            // Call the virtual Dispose(bool) part of the
             // dispose pattern.
             Dispose(true);
             // This object will be cleaned up by the Dispose method.
@@ -59,7 +59,7 @@ namespace TALDEZA.LanteTro
 
         /// <summary>
         /// Dispose(bool disposing) executes in two distinct scenarios.
-        /// If voidposing equals true, the method has been called directly
+        /// If disposing equals true, the method has been called directly
         /// or indirectly by a user's code. Managed and unmanaged resources
         /// can be disposed.
         /// If disposing equals false, the method has been called by the
@@ -71,7 +71,7 @@ namespace TALDEZA.LanteTro
             // Check to see if Dispose has already been called.
             if (!this.disposed)
             {
-                // If voidposing equals true, dispose all managed
+                // If disposing equals true, dispose all managed
                 // and unmanaged resources.
                 if (disposing)
                 {

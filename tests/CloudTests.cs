@@ -11,7 +11,7 @@ using static TALDEZA.LanteTro.Tests.TestSupport;
 namespace TALDEZA.LanteTro.Tests
 {
     /// <summary>
-    /// Job 7: cloud sign-in and discovery against the cloud stand-in on loopback.
+    /// Cloud sign-in and discovery against the cloud stand-in on loopback.
     /// </summary>
     public class CloudTests : IDisposable
     {
@@ -48,7 +48,7 @@ namespace TALDEZA.LanteTro.Tests
         }
 
         [Fact]
-        public async Task Job7_SignedInPollTurnsCloudCoresIntoServicesAndControlServers()
+        public async Task SignedInPollTurnsCloudCoresIntoServicesAndControlServers()
         {
             var cache = new ControlServerCache(new ConsoleLogger());
             cache.Start();

@@ -17,13 +17,13 @@ using Changes = TALDEZA.LanteTro.ServiceChangeEventArgs.Changes;
 namespace TALDEZA.LanteTro.Tests
 {
     /// <summary>
-    /// Jobs 5 and 6: hard links to a device stand-in, and WS-Discovery replies through
+    /// Hard links to a device stand-in, and WS-Discovery replies through
     /// FakeDiscoveryClient.
     /// </summary>
     public class HardLinkAndCameraTests
     {
         [Fact]
-        public void Job5_HardLinkedCoreComesOnlyThroughTheLinkAndTheListPersists()
+        public void HardLinkedCoreComesOnlyThroughTheLinkAndTheListPersists()
         {
             var services = Watch("LinkCore5", out var onService);
             var cache = new ControlServerCache(new ConsoleLogger());
@@ -132,7 +132,7 @@ namespace TALDEZA.LanteTro.Tests
         }
 
         [Fact]
-        public void Job6_CameraRepliesBecomeNetworkCameraServices()
+        public void CameraRepliesBecomeNetworkCameraServices()
         {
             var events = new BlockingCollection<ServiceChangeEventArgs>();
             ServiceBrowser.ServiceChangedHandler onService = (s, e) => { if (e.Service.DeviceType == DeviceType.NetworkCamera) events.Add(e); };

@@ -15,14 +15,15 @@ using Changes = TALDEZA.LanteTro.ServiceChangeEventArgs.Changes;
 namespace TALDEZA.LanteTro.Tests
 {
     /// <summary>
-    /// Jobs 1-4 and 11 in the test network, with in-process device stand-ins on 10.77.0.2.
+    /// LAN discovery, the cache, status re-probes, the advertiser and connection probing in the
+    /// test network, with in-process device stand-ins on 10.77.0.2.
     /// </summary>
     public class LanDiscoveryTests
     {
         private static readonly IPAddress Group = IPAddress.Parse("224.0.23.175");
 
         [Fact]
-        public void Job1_CoreIsAddedAnnouncedAgainWhenChangedAndRemovedWhenSilent()
+        public void CoreIsAddedAnnouncedAgainWhenChangedAndRemovedWhenSilent()
         {
             var events = Watch("LanCore1", out var handler);
             try
@@ -73,7 +74,7 @@ namespace TALDEZA.LanteTro.Tests
         }
 
         [Fact]
-        public void Job2_CacheKeepsOneControlServerPerCore()
+        public void CacheKeepsOneControlServerPerCore()
         {
             var cache = new ControlServerCache(new ConsoleLogger());
             var events = new BlockingCollection<ControlServerCacheChangedEvent>();
@@ -100,7 +101,7 @@ namespace TALDEZA.LanteTro.Tests
         }
 
         [Fact]
-        public void Job3_CoreInErrorIsProbedAndAnnouncedAgainAsOk()
+        public void CoreInErrorIsProbedAndAnnouncedAgainAsOk()
         {
             var events = Watch("ErrCore3", out var handler);
             try
@@ -122,7 +123,7 @@ namespace TALDEZA.LanteTro.Tests
         }
 
         [Fact]
-        public void Job4_AdvertiserMulticastsTheDesignAndAnswersUciQueries()
+        public void AdvertiserMulticastsTheDesignAndAnswersUciQueries()
         {
             var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
@@ -161,7 +162,7 @@ namespace TALDEZA.LanteTro.Tests
         }
 
         [Fact]
-        public async Task Job11_BestCommunicationMethodFollowsTheConnectionMode()
+        public async Task BestCommunicationMethodFollowsTheConnectionMode()
         {
             var mode = Util.ConnectionMode;
             var ips = new[] { "10.77.0.2" };

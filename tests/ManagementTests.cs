@@ -15,7 +15,8 @@ using Xunit;
 namespace TALDEZA.LanteTro.Tests
 {
     /// <summary>
-    /// Jobs 8-10: APISession against the device and cloud stand-ins on loopback.
+    /// Core management, designs and firmware: APISession against the device and cloud stand-ins
+    /// on loopback.
     /// </summary>
     public class ManagementTests : IDisposable
     {
@@ -68,7 +69,7 @@ namespace TALDEZA.LanteTro.Tests
         }
 
         [Fact]
-        public async Task Job8_CoreManagementSession()
+        public async Task CoreManagementSession()
         {
             using (var session = new APISession(Device, false))
             {
@@ -99,7 +100,7 @@ namespace TALDEZA.LanteTro.Tests
         }
 
         [Fact]
-        public async Task Job9_DesignsOnACoreAndThroughTheCloud()
+        public async Task DesignsOnACoreAndThroughTheCloud()
         {
             var token = await DeviceToken();
             var tarball = Tarball();
@@ -124,7 +125,7 @@ namespace TALDEZA.LanteTro.Tests
         }
 
         [Fact]
-        public async Task Job10_FirmwareOnACoreAndThroughTheCloud()
+        public async Task FirmwareOnACoreAndThroughTheCloud()
         {
             var token = await DeviceToken();
             _Device.Firmware = JObject.Parse("{\"hash\":\"aa\",\"name\":\"9.10.0\",\"build\":\"9.10.0-1\",\"manifest\":[{\"package\":\"core\",\"hash\":\"aa\",\"fileName\":\"core.img\"}]}");

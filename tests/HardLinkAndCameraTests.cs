@@ -65,6 +65,8 @@ namespace TALDEZA.LanteTro.Tests
             var added = new List<QdpBrowser.ServiceAddedEventArgs>();
             EventHandler<QdpBrowser.ServiceAddedEventArgs> onAdded = (s, e) => { if (e.Name.StartsWith("Filter")) added.Add(e); };
             QdpBrowser.Singleton.ServiceAdded += onAdded;
+            // Made first: a cache starts the shared browser, which reloads the saved links.
+            var cache = new ControlServerCache(new ConsoleLogger());
             var link = new HardLink { IpAddress = "10.77.0.9", IsEnabled = true };
             HardLinkManager.Links.Add(link);
             void Packet(string name, string hardLinkIp) => Call(QdpBrowser.Singleton, "ParseResponse",
@@ -79,7 +81,6 @@ namespace TALDEZA.LanteTro.Tests
                 Assert.Equal("FilterLan", added.Last().Name);
 
                 link.IsEnabled = true;
-                var cache = new ControlServerCache(new ConsoleLogger());
                 var changes = new List<ControlServerCacheChangedEvent>();
                 cache.Changed += (s, e) => changes.Add(e);
                 Call(cache, "_Browser_ServiceChanged", null, new ServiceChangeEventArgs(new Service("FilterLan", AdvertisementType.Qdp, DeviceType.Core)

@@ -585,6 +585,7 @@ namespace TALDEZA.LanteTro
         /// </summary>
         public async Task<byte[]> GetSettingsRawBytesAsync(string compileId)
         {
+            var acceptGzip = new MediaTypeWithQualityHeaderValue("application/gzip");
             try
             {
                 _httpClient.DefaultRequestHeaders.Remove("Authorization");
@@ -593,7 +594,6 @@ namespace TALDEZA.LanteTro
                     _httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", this.AuthToken.AuthHeaderValue);
                 }
 
-                var acceptGzip = new MediaTypeWithQualityHeaderValue("application/gzip");
                 _httpClient.DefaultRequestHeaders.Accept.Add(acceptGzip);
                 var urlPath = "";
                 // Reflect uses /api/qsd/v0 and a local core uses /api-qsd/v0.
@@ -629,7 +629,7 @@ namespace TALDEZA.LanteTro
             }
             finally
             {
-                _httpClient.DefaultRequestHeaders.Accept.Remove(new MediaTypeWithQualityHeaderValue("application/gzip"));
+                _httpClient.DefaultRequestHeaders.Accept.Remove(acceptGzip);
             }
         }
 
